@@ -88,7 +88,7 @@ namespace Shift4Proxy.Controllers
                             }
                         }
                         var json = obj.ToString();
-                        json = json.Replace("\"terminalId\":\"002\"", "\"terminalId\":\"" + Configuration["TerminalId"] + "\"");
+                        json = json.Replace("\"terminalId\": \"002\"", "\"terminalId\": \"" + Configuration["TerminalId"] + "\"");
                         //Sending request to find web api POST action method  
                         var content = new StringContent(json, Encoding.Default, "application/json");
 
@@ -129,7 +129,7 @@ namespace Shift4Proxy.Controllers
                             }
                         }
                         var json = obj.ToString();
-                        json = json.Replace("\"terminalId\":\"002\"", "\"terminalId\":\"" + Configuration["TerminalId"] + "\"");
+                        json = json.Replace("\"terminalId\": \"002\"", "\"terminalId\": \"" + Configuration["TerminalId"] + "\"");
                         //Sending request to find web api POST action method  
                         var content = new StringContent(json, Encoding.Default, "application/json");
 
@@ -170,7 +170,7 @@ namespace Shift4Proxy.Controllers
                             }
                         }
                         var json = obj.ToString();
-                        json = json.Replace("\"terminalId\":\"002\"", "\"terminalId\":\"" + Configuration["TerminalId"] + "\"");
+                        json = json.Replace("\"terminalId\": \"002\"", "\"terminalId\": \"" + Configuration["TerminalId"] + "\"");
                         //Sending request to find web api POST action method  
                         var content = new StringContent(json, Encoding.Default, "application/json");
 

@@ -99,14 +99,18 @@ namespace Shift4Proxy.Tests
             Assert.Null(answer["headers"]["InterfaceName"]);
         }
 
-        [Fact]
-        public async Task SalePutsTheTerminalIdInPlaceAndForwardsTheAccessToken()
+        [Theory]
+        [InlineData("sale")]
+        [InlineData("authorization")]
+        [InlineData("refund")]
+        [InlineData("capture")]
+        public async Task TransactionsPutTheTerminalIdInPlaceAndForwardTheAccessToken(string operation)
         {
             var token = await Token();
 
-            var answer = await Transaction("sale", token, "S1");
+            var answer = await Transaction(operation, token, operation);
 
-            Assert.Equal("sale", (string)answer["operation"]);
+            Assert.Equal(operation, (string)answer["operation"]);
             Assert.Equal(token, (string)answer["headers"]["AccessToken"]);
             Assert.Equal("T42", (string)answer["body"]["device"]["terminalId"]);
         }
