@@ -52,7 +52,7 @@ namespace Shift4Proxy.Controllers
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/credentials/accesstoken", content);
                         response = await result.Content.ReadAsStringAsync();
                         var test = JsonConvert.DeserializeObject<object>(response);
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }
@@ -76,7 +76,7 @@ namespace Shift4Proxy.Controllers
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/credentials/accesstoken", content);
                         response = await result.Content.ReadAsStringAsync();
                         var test = JsonConvert.DeserializeObject<object>(response);
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }

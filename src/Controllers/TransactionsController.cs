@@ -53,7 +53,7 @@ namespace Shift4Proxy.Controllers
                         var content = new StringContent(json, Encoding.Default, "application/json");
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/sale", content);
                         var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }
@@ -94,7 +94,7 @@ namespace Shift4Proxy.Controllers
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/authorization", content);
                         var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }
@@ -135,7 +135,7 @@ namespace Shift4Proxy.Controllers
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/refund", content);
                         var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }
@@ -176,7 +176,7 @@ namespace Shift4Proxy.Controllers
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/capture", content);
                         var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }
@@ -212,7 +212,7 @@ namespace Shift4Proxy.Controllers
                         }                        
                         var result = await client.DeleteAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/invoice");
                         var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }
@@ -249,7 +249,7 @@ namespace Shift4Proxy.Controllers
                         }
                         var result = await client.GetAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/invoice");
                         var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return test;
+                        return StatusCode((int)result.StatusCode, test);
                     }
                 }
             }

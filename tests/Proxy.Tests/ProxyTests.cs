@@ -49,7 +49,12 @@ namespace Shift4Proxy.Tests
             client = fixture.Proxy.CreateClient();
         }
 
-        private async Task<JObject> Send(HttpMethod method, string path, string body, params (string Name, string Value)[] headers)
+        private Task<JObject> Send(HttpMethod method, string path, string body, params (string Name, string Value)[] headers)
+        {
+            return Send(HttpStatusCode.OK, method, path, body, headers);
+        }
+
+        private async Task<JObject> Send(HttpStatusCode status, HttpMethod method, string path, string body, params (string Name, string Value)[] headers)
         {
             var request = new HttpRequestMessage(method, path);
             if (body != null)
@@ -61,7 +66,7 @@ namespace Shift4Proxy.Tests
                 request.Headers.Add(header.Name, header.Value);
             }
             var response = await client.SendAsync(request);
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(status, response.StatusCode);
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
@@ -113,6 +118,8 @@ namespace Shift4Proxy.Tests
             Assert.Equal(operation, (string)answer["operation"]);
             Assert.Equal(token, (string)answer["headers"]["AccessToken"]);
             Assert.Equal("T42", (string)answer["body"]["device"]["terminalId"]);
+            var refused = await Send(HttpStatusCode.Unauthorized, HttpMethod.Post, "api/rest/v1/transactions/" + operation, "{}", ("AccessToken", "unknown"));
+            Assert.Equal("unknown access token", (string)refused["error"]);
         }
 
         [Fact]
@@ -134,7 +141,8 @@ namespace Shift4Proxy.Tests
             await Transaction("sale", token, "D1");
 
             var voided = await Send(HttpMethod.Delete, "api/rest/v1/transactions/invoice", null, ("AccessToken", token), ("Invoice", "D1"));
-            var after = await Send(HttpMethod.Get, "api/rest/v1/transactions/invoice", null, ("AccessToken", token), ("Invoice", "D1"));
+            var after = await Send(HttpStatusCode.NotFound, HttpMethod.Get, "api/rest/v1/transactions/invoice", null, ("AccessToken", token), ("Invoice", "D1"));
+            await Send(HttpStatusCode.NotFound, HttpMethod.Delete, "api/rest/v1/transactions/invoice", null, ("AccessToken", token), ("Invoice", "D1"));
 
             Assert.Equal("D1", (string)voided["body"]["transaction"]["invoice"]);
             Assert.Equal("unknown invoice D1", (string)after["error"]);
