@@ -51,8 +51,8 @@ namespace Shift4Proxy.Controllers
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/credentials/accesstoken", content);
                         response = await result.Content.ReadAsStringAsync();
-                        var test = JsonConvert.DeserializeObject<object>(response);
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(response);
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }
@@ -75,8 +75,8 @@ namespace Shift4Proxy.Controllers
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/credentials/accesstoken", content);
                         response = await result.Content.ReadAsStringAsync();
-                        var test = JsonConvert.DeserializeObject<object>(response);
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(response);
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }

@@ -52,8 +52,8 @@ namespace Shift4Proxy.Controllers
                         //Sending request to find web api POST action method  
                         var content = new StringContent(json, Encoding.Default, "application/json");
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/sale", content);
-                        var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }
@@ -93,8 +93,8 @@ namespace Shift4Proxy.Controllers
                         var content = new StringContent(json, Encoding.Default, "application/json");
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/authorization", content);
-                        var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }
@@ -134,8 +134,8 @@ namespace Shift4Proxy.Controllers
                         var content = new StringContent(json, Encoding.Default, "application/json");
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/refund", content);
-                        var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }
@@ -175,8 +175,8 @@ namespace Shift4Proxy.Controllers
                         var content = new StringContent(json, Encoding.Default, "application/json");
 
                         var result = await client.PostAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/capture", content);
-                        var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }
@@ -211,8 +211,8 @@ namespace Shift4Proxy.Controllers
                             }
                         }                        
                         var result = await client.DeleteAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/invoice");
-                        var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }
@@ -248,8 +248,8 @@ namespace Shift4Proxy.Controllers
                             }
                         }
                         var result = await client.GetAsync(Configuration["UTGUrl"] + "/api/rest/v1/transactions/invoice");
-                        var test = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
-                        return StatusCode((int)result.StatusCode, test);
+                        var answer = JsonConvert.DeserializeObject<object>(await result.Content.ReadAsStringAsync());
+                        return StatusCode((int)result.StatusCode, answer);
                     }
                 }
             }
